@@ -298,6 +298,10 @@ public partial class ValueAccessors
     {
         private StackValue target;
 
+        public TypeRequest(StackValue target) {
+            this.target = target;
+        }
+
         public override double ToDouble() {
             double result = target.ToDouble();
             Thread.MemoryBarrier();
