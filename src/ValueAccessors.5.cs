@@ -665,10 +665,11 @@ public partial class ValueAccessors {
 
     public override Object GetValue() {
       
-      // Only value types can be marshalled out of raw memory into a boxed copy.
+      // Only value types can be marshalled out of raw memory into a boxed copy. An enum is read
+      // as its underlying integer, which Marshal takes and the enum type it rejects.
       if (this.type.IsValueType) {
         
-        return Marshal.PtrToStructure(this.pointer, this.type);
+        return Marshal.PtrToStructure(this.pointer, this.type.IsEnum ? Enum.GetUnderlyingType(this.type) : this.type);
 
       } else {
 

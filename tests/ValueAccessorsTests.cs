@@ -13,6 +13,13 @@ public unsafe class ValueAccessorsTests
 		public int B;
 	}
 
+	private enum Shade : byte
+	{
+		None,
+		Light,
+		Dark
+	}
+
 	private static readonly Module Own = typeof(ValueAccessorsTests).Module;
 	private static readonly Module Core = typeof(int).Module;
 
@@ -78,6 +85,15 @@ public unsafe class ValueAccessorsTests
 		long cell = 0x1234;
 		object pointer = LoadAs(Own, TypeSpecToken(typeof(int*)), (IntPtr)(&cell));
 		Assert.Equal((IntPtr)0x1234, (IntPtr)Pointer.Unbox(pointer));
+	}
+
+	[Fact]
+	public void LdobjReadsEnumsAsTheirMembers()
+	{
+		long cell = 1;
+		Assert.Equal(DayOfWeek.Monday, LoadAs(Core, typeof(DayOfWeek).MetadataToken, (IntPtr)(&cell)));
+		cell = 2;
+		Assert.Equal(Shade.Dark, LoadAs(Own, typeof(Shade).MetadataToken, (IntPtr)(&cell)));
 	}
 
 	[Fact]
