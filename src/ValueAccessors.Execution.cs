@@ -54,7 +54,9 @@ public partial class ValueAccessors
 			{
 				ExecuteInstruction();
 			}
-			catch (Exception exception)
+			// An exception that DispatchException itself lets leave (from endfinally) is not
+			// dispatched a second time.
+			catch (Exception exception) when (exception != pendingException)
 			{
 				pendingException = exception;
 				DispatchException();
