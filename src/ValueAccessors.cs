@@ -8,7 +8,8 @@ public partial class ValueAccessors
 		Type type = ResolveTypeToken(reader.ReadInt32());
 		StackValue value = emitter.Pop();
 		// A value that reports non-zero is passed straight to conversion; only a zero-reporting
-		// value is treated as an address and read through a MemoryValue of the token's type.
+		// value is treated as an address and read through a MemoryValue of the token's type. A
+		// zero address is not read: it throws NullReferenceException.
 		if (!value.IsNonZero())
 		{
 			IntPtr address;
@@ -22,6 +23,10 @@ public partial class ValueAccessors
 			{
 				object boxed = value.GetValue();
 				address = new IntPtr(Pointer.Unbox(boxed));
+			}
+			if (address == IntPtr.Zero)
+			{
+				throw new NullReferenceException();
 			}
 			value = new MemoryValue(address, type);
 		}

@@ -75,6 +75,7 @@ public unsafe class ValueAccessorsTests
 		Assert.Equal(42, LoadAs(Core, typeof(int).MetadataToken, (IntPtr)(&cell)));
 		object boxed = Pointer.Box(&cell, typeof(long*));
 		Assert.Equal(42L, LoadAs(Core, typeof(long).MetadataToken, boxed));
+		Assert.Throws<NullReferenceException>(() => LoadAs(Core, typeof(DayOfWeek).MetadataToken, IntPtr.Zero));
 	}
 
 	[Fact]
