@@ -353,7 +353,7 @@ public partial class ValueAccessors
 
         /// <summary>
         /// All conversions here are checked, so NaN or out-of-range values throw OverflowException.
-        /// Types without a case, including Int64, throw ArgumentException.
+        /// Types without a case throw ArgumentException.
         /// </summary>
         public override object ChangeType(Type type, bool unsigned)
         {
@@ -389,6 +389,8 @@ public partial class ValueAccessors
                     return checked((int)singleValue);
                 case TypeCode.UInt32:
                     return checked((uint)singleValue);
+                case TypeCode.Int64:
+                    return checked((long)singleValue);
                 case TypeCode.UInt64:
                     return checked((ulong)singleValue);
                 default:

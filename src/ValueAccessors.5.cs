@@ -40,6 +40,12 @@ public partial class ValueAccessors {
       // a byte[] would throw without this conversion. Convert checks ranges, so 300 into a byte[]
       // throws OverflowException instead of wrapping.
       switch (System.Type.GetTypeCode(this.array.GetType().GetElementType())) {
+        case TypeCode.Boolean:
+          
+          value = (object)System.Convert.ToBoolean(value);
+          
+          break;
+
         case TypeCode.SByte:
           
           value = (object)System.Convert.ToSByte(value);
@@ -93,10 +99,16 @@ public partial class ValueAccessors {
           value = (object)System.Convert.ToUInt64(value);
           
           break;
+
+        case TypeCode.Single:
+          
+          value = (object)System.Convert.ToSingle(value);
+          
+          break;
       }
 
-      // Element types not listed above, including float, double, enums and references, are stored
-      // as given and must already match the element type.
+      // Element types not listed above, including double, enums and references, are stored as
+      // given; Array.SetValue widens a primitive, so they must otherwise match the element type.
       this.array.SetValue(value, this.index);
     }
 
