@@ -23,8 +23,8 @@ public partial class ValueAccessors
                     // less-than. For example, l = 3 and r = 5 gives 2.
                     flags = l == r ? 1 : (l <= r ? 2 : 64);
                 } else {
-                    int l = left.ToInt322();
-                    int r = right.ToInt322();
+                    int l = left.ToInt32();
+                    int r = right.ToInt32();
                     flags = l == r ? 1 : (l <= r ? 2 : 64);
                 }
             } else {
@@ -33,8 +33,8 @@ public partial class ValueAccessors
                     ulong r = right.ToUInt64();
                     flags = l == r ? 1 : (l <= r ? 2 : 64);
                 } else {
-                    long l = left.ToInt642();
-                    long r = right.ToInt642();
+                    long l = left.ToInt64();
+                    long r = right.ToInt64();
                     flags = l == r ? 1 : (l <= r ? 2 : 64);
                 }
             }
@@ -62,8 +62,8 @@ public partial class ValueAccessors
                     // the bits, so 0xFFFFFFFF + 2 gives 1.
                     sum = (int)(checkOverflow ? checked(l + r) : l + r);
                 } else {
-                    int l = left.ToInt322();
-                    int r = right.ToInt322();
+                    int l = left.ToInt32();
+                    int r = right.ToInt32();
                     sum = checkOverflow ? checked(l + r) : l + r;
                 }
                 address = new IntPtr(sum);
@@ -76,8 +76,8 @@ public partial class ValueAccessors
                     // long.MaxValue become negative addresses rather than failing.
                     sum = (long)(checkOverflow ? checked(l + r) : l + r);
                 } else {
-                    long l = left.ToInt642();
-                    long r = right.ToInt642();
+                    long l = left.ToInt64();
+                    long r = right.ToInt64();
                     sum = checkOverflow ? checked(l + r) : l + r;
                 }
                 address = new IntPtr(sum);
@@ -137,8 +137,8 @@ public partial class ValueAccessors
                     // an address.
                     difference = (int)(checkOverflow ? checked(l - r) : l - r);
                 } else {
-                    int l = left.ToInt322();
-                    int r = right.ToInt322();
+                    int l = left.ToInt32();
+                    int r = right.ToInt32();
                     difference = checkOverflow ? checked(l - r) : l - r;
                 }
                 address = new IntPtr(difference);
@@ -151,8 +151,8 @@ public partial class ValueAccessors
                     // keeps the bit pattern.
                     difference = (long)(checkOverflow ? checked(l - r) : l - r);
                 } else {
-                    long l = left.ToInt642();
-                    long r = right.ToInt642();
+                    long l = left.ToInt64();
+                    long r = right.ToInt64();
                     difference = checkOverflow ? checked(l - r) : l - r;
                 }
                 address = new IntPtr(difference);
@@ -338,14 +338,14 @@ public partial class ValueAccessors
             target.SetField(field, value);
         }
 
-        public override long ToInt642() {
-            long result = target.ToInt642();
+        public override long ToInt64() {
+            long result = target.ToInt64();
             Thread.MemoryBarrier();
             return result;
         }
 
-        public override int ToInt322() {
-            int result = target.ToInt322();
+        public override int ToInt32() {
+            int result = target.ToInt32();
             Thread.MemoryBarrier();
             return result;
         }

@@ -18,8 +18,8 @@ public partial class ValueAccessors
             }
             else
             {
-                long a = left.ToInt642();
-                long b = right.ToInt642();
+                long a = left.ToInt64();
+                long b = right.ToInt64();
                 // In checked mode, signed overflow such as long.MaxValue + 1 throws
                 // OverflowException; in unchecked mode it wraps to long.MinValue.
                 result = checkOverflow ? checked(a + b) : unchecked(a + b);
@@ -35,7 +35,7 @@ public partial class ValueAccessors
 
         public static StackValue OnesComplement(StackValue value)
         {
-            return new LongValue(~value.ToInt642());
+            return new LongValue(~value.ToInt64());
         }
 
         public static StackValue Divide(StackValue left, StackValue right, bool unsigned)
@@ -52,8 +52,8 @@ public partial class ValueAccessors
             }
             else
             {
-                long a = left.ToInt642();
-                long b = right.ToInt642();
+                long a = left.ToInt64();
+                long b = right.ToInt64();
                 // long.MinValue / -1 throws OverflowException even though no checked context is
                 // used.
                 result = a / b;
@@ -77,8 +77,8 @@ public partial class ValueAccessors
             }
             else
             {
-                long a = left.ToInt642();
-                long b = right.ToInt642();
+                long a = left.ToInt64();
+                long b = right.ToInt64();
                 result = checkOverflow ? checked(a * b) : unchecked(a * b);
             }
             return new LongValue(result);
@@ -95,8 +95,8 @@ public partial class ValueAccessors
             }
             else
             {
-                long a = left.ToInt642();
-                long b = right.ToInt642();
+                long a = left.ToInt64();
+                long b = right.ToInt64();
                 result = checkOverflow ? checked(a - b) : unchecked(a - b);
             }
             return new LongValue(result);
@@ -117,7 +117,7 @@ public partial class ValueAccessors
             return (ushort)longValue;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return longValue;
         }
@@ -152,8 +152,8 @@ public partial class ValueAccessors
             }
             else
             {
-                long a = left.ToInt642();
-                long b = right.ToInt642();
+                long a = left.ToInt64();
+                long b = right.ToInt64();
                 if (a == b)
                 {
                     result = 1;
@@ -180,8 +180,8 @@ public partial class ValueAccessors
                 // throws DivideByZeroException.
                 return new LongValue(unchecked((long)(a % b)));
             }
-            long x = left.ToInt642();
-            long y = right.ToInt642();
+            long x = left.ToInt64();
+            long y = right.ToInt64();
             // The sign of the result follows the dividend, so -7 % 3 is -1. long.MinValue % -1 may
             // throw OverflowException.
             return new LongValue(x % y);
@@ -189,7 +189,7 @@ public partial class ValueAccessors
 
         public static StackValue BitwiseOr(StackValue left, StackValue right)
         {
-            return new LongValue(left.ToInt642() | right.ToInt642());
+            return new LongValue(left.ToInt64() | right.ToInt64());
         }
 
         public override void SetValue(object value)
@@ -206,7 +206,7 @@ public partial class ValueAccessors
 
         public static StackValue BitwiseAnd(StackValue left, StackValue right)
         {
-            return new LongValue(left.ToInt642() & right.ToInt642());
+            return new LongValue(left.ToInt64() & right.ToInt64());
         }
 
         public override bool ToBoolean()
@@ -216,8 +216,8 @@ public partial class ValueAccessors
 
         public static StackValue ShiftLeft(StackValue left, StackValue right)
         {
-            long value = left.ToInt642();
-            int shift = right.ToInt322();
+            long value = left.ToInt64();
+            int shift = right.ToInt32();
             // Only the low six bits of the count are used, so a shift of 64 leaves the value
             // unchanged and 65 acts as 1.
             return new LongValue(value << (shift & 63));
@@ -257,13 +257,13 @@ public partial class ValueAccessors
             if (unsigned)
             {
                 ulong value = left.ToUInt64();
-                int shift = right.ToInt322();
+                int shift = right.ToInt32();
                 // A logical shift that fills with zeros: -1 >> 60 gives 15 here, whereas the
                 // signed branch below gives -1.
                 return new LongValue(unchecked((long)(value >> (shift & 63))));
             }
-            long signedValue = left.ToInt642();
-            int count = right.ToInt322();
+            long signedValue = left.ToInt64();
+            int count = right.ToInt32();
             return new LongValue(signedValue >> (count & 63));
         }
 
@@ -457,7 +457,7 @@ public partial class ValueAccessors
             return singleValue;
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return (long)singleValue;
         }
@@ -489,7 +489,7 @@ public partial class ValueAccessors
             return new ArgumentBuilder(a / b);
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int)singleValue;
         }

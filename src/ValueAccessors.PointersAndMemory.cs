@@ -244,9 +244,9 @@ public partial class ValueAccessors {
       return this.source.ToUInt64();
     }
 
-    public override int ToInt322() {
+    public override int ToInt32() {
       
-      return (this.source.ToInt322());
+      return (this.source.ToInt32());
     }
 
     public override void SetValue(Object value) {
@@ -270,7 +270,7 @@ public partial class ValueAccessors {
       return this.pointer;
     }
 
-    public override unsafe void* ToPointer2() {
+    public override unsafe void* ToPointer() {
 
       return (this.pointer).ToPointer();
     }
@@ -291,9 +291,9 @@ public partial class ValueAccessors {
       return (this.pointer != IntPtr.Zero);
     }
 
-    public override long ToInt642() {
+    public override long ToInt64() {
       
-      return this.source.ToInt642();
+      return this.source.ToInt64();
     }
 
     private IntPtr pointer;
@@ -348,9 +348,9 @@ public partial class ValueAccessors {
       return this.source.ToUInt64();
     }
 
-    public override long ToInt642() {
+    public override long ToInt64() {
       
-      return this.source.ToInt642();
+      return this.source.ToInt64();
     }
 
     public override bool ToBoolean() {
@@ -368,9 +368,9 @@ public partial class ValueAccessors {
       return this.source.ChangeType(targetType, flag);
     }
 
-    public override int ToInt322() {
+    public override int ToInt32() {
       
-      return this.source.ToInt322();
+      return this.source.ToInt32();
     }
 
     private static ValueAccessors.StackValue FromUIntPtr(UIntPtr value) {
@@ -399,7 +399,7 @@ public partial class ValueAccessors {
       return this.source.ToSingle();
     }
 
-    public override unsafe void* ToPointer2() {
+    public override unsafe void* ToPointer() {
 
       return (this.pointer).ToPointer();
     }
@@ -505,9 +505,9 @@ public partial class ValueAccessors {
       return this.source.ToUInt16();
     }
 
-    public override long ToInt642() {
+    public override long ToInt64() {
       
-      return this.source.ToInt642();
+      return this.source.ToInt64();
     }
 
     public override float ToSingle() {
@@ -573,15 +573,15 @@ public partial class ValueAccessors {
       this.source = FromEnum(this.enumValue);
     }
 
-    public override int ToInt322() {
+    public override int ToInt32() {
 
-      return (this.source.ToInt322());
+      return (this.source.ToInt32());
     }
 
     public override IntPtr GetIntPtr() {
       
       // The width of the integer read follows the process, so the address has the native size.
-      return new IntPtr((IntPtr.Size == 4) ? this.ToInt322() : this.ToInt642());
+      return new IntPtr((IntPtr.Size == 4) ? this.ToInt32() : this.ToInt64());
     }
 
     public override Object GetValue() {
@@ -648,7 +648,7 @@ public partial class ValueAccessors {
       return (BitConverter.ToSingle(BitConverter.GetBytes(Marshal.ReadInt32(this.pointer)), 0));
     }
 
-    public override long ToInt642() {
+    public override long ToInt64() {
       
       return Marshal.ReadInt64(this.pointer);
     }
@@ -670,7 +670,7 @@ public partial class ValueAccessors {
       return new IntPtr((IntPtr.Size == 4) ? Marshal.ReadInt32(this.pointer) : Marshal.ReadInt64(this.pointer));
     }
 
-    public override int ToInt322() {
+    public override int ToInt32() {
       
       return Marshal.ReadInt32(this.pointer);
     }

@@ -57,7 +57,7 @@ public partial class ValueAccessors
 			return (ushort)doubleValue;
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return (long)doubleValue;
 		}
@@ -92,7 +92,7 @@ public partial class ValueAccessors
 			return new IntPtr(value);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)doubleValue;
 		}
@@ -284,7 +284,7 @@ public partial class ValueAccessors
 			return new ShortValue(shortValue);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return shortValue;
 		}
@@ -298,7 +298,7 @@ public partial class ValueAccessors
 		{
 			// Sub-int values are widened to a 32-bit IntValue before they take part in arithmetic;
 			// the sign is kept, so -1 stays -1.
-			return new IntValue(ToInt322());
+			return new IntValue(ToInt32());
 		}
 
 		public override void SetValue(object value)
@@ -359,7 +359,7 @@ public partial class ValueAccessors
 		public override ValueNode AsTypedValue()
 		{
 			// The unsigned 16-bit value is zero-extended, so 65535 becomes 65535 rather than -1.
-			return new IntValue(ToInt322());
+			return new IntValue(ToInt32());
 		}
 
 		public override sbyte ToSByte()
@@ -372,7 +372,7 @@ public partial class ValueAccessors
 			ushortValue = Convert.ToUInt16(value);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return ushortValue;
 		}
@@ -432,10 +432,10 @@ public partial class ValueAccessors
 		public override ValueNode AsTypedValue()
 		{
 			// true becomes 1 and false becomes 0.
-			return new IntValue(ToInt322());
+			return new IntValue(ToInt32());
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return boolValue ? 1 : 0;
 		}
@@ -468,7 +468,7 @@ public partial class ValueAccessors
 			return typeof(char);
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return charValue;
 		}
@@ -501,7 +501,7 @@ public partial class ValueAccessors
 		public override ValueNode AsTypedValue()
 		{
 			// The char code unit is zero-extended, so 'A' becomes 65.
-			return new IntValue(ToInt322());
+			return new IntValue(ToInt32());
 		}
 	}
 
@@ -528,7 +528,7 @@ public partial class ValueAccessors
 
 		public override ValueNode AsTypedValue()
 		{
-			return new IntValue(ToInt322());
+			return new IntValue(ToInt32());
 		}
 
 		public override byte ToByte()
@@ -566,7 +566,7 @@ public partial class ValueAccessors
 			return byteValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return byteValue;
 		}
@@ -589,7 +589,7 @@ public partial class ValueAccessors
 			return sbyteValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return sbyteValue;
 		}
@@ -627,7 +627,7 @@ public partial class ValueAccessors
 		public override ValueNode AsTypedValue()
 		{
 			// The signed byte is sign-extended, so -1 becomes -1 and not 255.
-			return new IntValue(ToInt322());
+			return new IntValue(ToInt32());
 		}
 
 		public override uint ToUInt32()
@@ -661,7 +661,7 @@ public partial class ValueAccessors
 		{
 			// The uint is reinterpreted as int, so values above int.MaxValue come out negative;
 			// for example 4294967295 becomes -1.
-			return new IntValue(ToInt322());
+			return new IntValue(ToInt32());
 		}
 
 		public override ushort ToUInt16()
@@ -684,7 +684,7 @@ public partial class ValueAccessors
 			return uintValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)uintValue;
 		}
@@ -742,12 +742,12 @@ public partial class ValueAccessors
 			return (ushort)ulongValue;
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return (long)ulongValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)ulongValue;
 		}
@@ -756,7 +756,7 @@ public partial class ValueAccessors
 		{
 			// The ulong is reinterpreted as long, so values above long.MaxValue come out negative;
 			// for example ulong.MaxValue becomes -1.
-			return new LongValue(ToInt642());
+			return new LongValue(ToInt64());
 		}
 
 		public override short ToInt16()
@@ -877,14 +877,14 @@ public partial class ValueAccessors
 			return rawValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
-			return innerValue.ToInt322();
+			return innerValue.ToInt32();
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
-			return innerValue.ToInt642();
+			return innerValue.ToInt64();
 		}
 
 		public override ulong ToUInt64()
@@ -905,7 +905,7 @@ public partial class ValueAccessors
 			return rawValue != null;
 		}
 
-		public override unsafe void* ToPointer2()
+		public override unsafe void* ToPointer()
 		{
 			// Pointer.Unbox requires rawValue to be a boxed System.Reflection.Pointer.
 			return Pointer.Unbox(rawValue);

@@ -62,9 +62,9 @@ public partial class ValueAccessors
 			return AsTypedValue().ToUInt16();
 		}
 
-		public virtual int ToInt322()
+		public virtual int ToInt32()
 		{
-			return AsTypedValue().ToInt322();
+			return AsTypedValue().ToInt32();
 		}
 
 		public virtual uint ToUInt32()
@@ -72,9 +72,9 @@ public partial class ValueAccessors
 			return AsTypedValue().ToUInt32();
 		}
 
-		public virtual long ToInt642()
+		public virtual long ToInt64()
 		{
-			return AsTypedValue().ToInt642();
+			return AsTypedValue().ToInt64();
 		}
 
 		public virtual ulong ToUInt64()
@@ -102,9 +102,9 @@ public partial class ValueAccessors
 			return AsTypedValue().ToUIntPtr();
 		}
 
-		public virtual unsafe void* ToPointer2()
+		public virtual unsafe void* ToPointer()
 		{
-			return AsTypedValue().ToPointer2();
+			return AsTypedValue().ToPointer();
 		}
 
 		public virtual object ChangeType(Type type, bool unsigned)
@@ -199,7 +199,7 @@ public partial class ValueAccessors
 			return Convert.ToUInt16(GetValue());
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return Convert.ToInt32(GetValue());
 		}
@@ -209,7 +209,7 @@ public partial class ValueAccessors
 			return Convert.ToUInt32(GetValue());
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return Convert.ToInt64(GetValue());
 		}
@@ -231,7 +231,7 @@ public partial class ValueAccessors
 
 		public override IntPtr ToIntPtr()
 		{
-			return new IntPtr(IntPtr.Size == 4 ? ToInt322() : ToInt642());
+			return new IntPtr(IntPtr.Size == 4 ? ToInt32() : ToInt64());
 		}
 
 		public override UIntPtr ToUIntPtr()
@@ -239,7 +239,7 @@ public partial class ValueAccessors
 			return new UIntPtr(IntPtr.Size == 4 ? ToUInt32() : ToUInt64());
 		}
 
-		public override unsafe void* ToPointer2()
+		public override unsafe void* ToPointer()
 		{
 			return ToIntPtr().ToPointer();
 		}
@@ -296,8 +296,8 @@ public partial class ValueAccessors
 				uint b = right.ToUInt32();
 				return new IntValue(unchecked((int)(checkOverflow ? checked(a + b) : unchecked(a + b))));
 			}
-			int x = left.ToInt322();
-			int y = right.ToInt322();
+			int x = left.ToInt32();
+			int y = right.ToInt32();
 			return new IntValue(checkOverflow ? checked(x + y) : unchecked(x + y));
 		}
 
@@ -309,14 +309,14 @@ public partial class ValueAccessors
 				uint b = right.ToUInt32();
 				return new IntValue(unchecked((int)(checkOverflow ? checked(a - b) : unchecked(a - b))));
 			}
-			int x = left.ToInt322();
-			int y = right.ToInt322();
+			int x = left.ToInt32();
+			int y = right.ToInt32();
 			return new IntValue(checkOverflow ? checked(x - y) : unchecked(x - y));
 		}
 
 		public static StackValue Negate(StackValue value)
 		{
-			return new IntValue(unchecked(-value.ToInt322()));
+			return new IntValue(unchecked(-value.ToInt32()));
 		}
 
 		public override object GetValue()
@@ -375,7 +375,7 @@ public partial class ValueAccessors
 			return (ushort)intValue;
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return intValue;
 		}
@@ -385,7 +385,7 @@ public partial class ValueAccessors
 			return (uint)intValue;
 		}
 
-		public override long ToInt642()
+		public override long ToInt64()
 		{
 			return intValue;
 		}
@@ -422,10 +422,10 @@ public partial class ValueAccessors
 
 		public static StackValue Negate(StackValue value)
 		{
-			return new LongValue(unchecked(-value.ToInt642()));
+			return new LongValue(unchecked(-value.ToInt64()));
 		}
 
-		public override int ToInt322()
+		public override int ToInt32()
 		{
 			return (int)longValue;
 		}

@@ -137,11 +137,11 @@ public partial class ValueAccessors
 			case TypeCode.UInt16:
 				return new UShortValue(stackValue != null ? stackValue.ToUInt16() : Convert.ToUInt16(obj));
 			case TypeCode.Int32:
-				return new IntValue(stackValue != null ? stackValue.ToInt322() : Convert.ToInt32(obj));
+				return new IntValue(stackValue != null ? stackValue.ToInt32() : Convert.ToInt32(obj));
 			case TypeCode.UInt32:
 				return new UIntValue(stackValue != null ? stackValue.ToUInt32() : Convert.ToUInt32(obj));
 			case TypeCode.Int64:
-				return new LongValue(stackValue != null ? stackValue.ToInt642() : Convert.ToInt64(obj));
+				return new LongValue(stackValue != null ? stackValue.ToInt64() : Convert.ToInt64(obj));
 			case TypeCode.UInt64:
 				return new ULongValue(stackValue != null ? stackValue.ToUInt64() : Convert.ToUInt64(obj));
 			case TypeCode.Single:
@@ -226,7 +226,7 @@ public partial class ValueAccessors
 		{
 			if (stackValue != null)
 			{
-				object boxedPointer = Pointer.Box(stackValue.ToPointer2(), type);
+				object boxedPointer = Pointer.Box(stackValue.ToPointer(), type);
 				return new PointerValue(boxedPointer, type);
 			}
 			UIntPtr address;
