@@ -12,7 +12,7 @@ public partial class ValueAccessors
 	private readonly byte[] code;
 	private readonly CallSiteInfo clauses = new CallSiteInfo();
 	private CodeReader reader;
-	private EvaluationStack emitter;
+	private EvaluationStack stack;
 	private Exception pendingException;
 	private int instructionOffset;
 
@@ -41,11 +41,11 @@ public partial class ValueAccessors
 	public object Execute(params object[] arguments)
 	{
 		reader = new CodeReader(code);
-		emitter = new EvaluationStack();
+		stack = new EvaluationStack();
 		pendingException = null;
 		foreach (object argument in arguments)
 		{
-			emitter.Append(ConvertToValue(argument, argument == null ? typeof(object) : argument.GetType()));
+			stack.Push(ConvertToValue(argument, argument == null ? typeof(object) : argument.GetType()));
 		}
 		while (reader.Offset < code.Length)
 		{
@@ -62,7 +62,7 @@ public partial class ValueAccessors
 				DispatchException();
 			}
 		}
-		return emitter.Pop().GetValue();
+		return stack.Pop().GetValue();
 	}
 
 	private void ExecuteInstruction()
@@ -71,24 +71,24 @@ public partial class ValueAccessors
 		switch (opcode)
 		{
 			case 0x71:
-				ReadTypedValue();
+				LoadObject();
 				return;
 			case 0x58:
-				WriteEqualityValue();
+				Add();
 				return;
 			case 0x59:
-				WriteComparisonValue();
+				Subtract();
 				return;
 			case 0x65:
-				WriteByTypeCode();
+				Negate();
 				return;
 			case 0xDC:
-				FlushWhenNoError();
+				EndFinally();
 				return;
 			case 0xFE:
 				if (reader.ReadByte() == 0x09)
 				{
-					ReadIndexedValue();
+					LoadArgument();
 					return;
 				}
 				break;
@@ -110,7 +110,7 @@ public partial class ValueAccessors
 				reader.Offset = clause.GetOffset() + clause.GetSize();
 				if (clause.GetKind() == 0)
 				{
-					emitter.Append(new NullValue(pendingException));
+					stack.Push(new NullValue(pendingException));
 					pendingException = null;
 				}
 				return;
@@ -212,7 +212,7 @@ public partial class ValueAccessors
 	{
 		private readonly List<StackValue> slots = new List<StackValue>();
 
-		public void Append(StackValue value)
+		public void Push(StackValue value)
 		{
 			slots.Add(value);
 		}

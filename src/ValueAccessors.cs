@@ -3,10 +3,10 @@ using System.Reflection;
 
 public partial class ValueAccessors
 {
-	private unsafe void ReadTypedValue()
+	private unsafe void LoadObject()
 	{
 		Type type = ResolveTypeToken(reader.ReadInt32());
-		StackValue value = emitter.Pop();
+		StackValue value = stack.Pop();
 		// A value that reports non-zero is passed straight to conversion; only a zero-reporting
 		// value is treated as an address and read through a MemoryValue of the token's type. A
 		// zero address is not read: it throws NullReferenceException.
@@ -30,15 +30,15 @@ public partial class ValueAccessors
 			}
 			value = new MemoryValue(address, type);
 		}
-		emitter.Append(ConvertToValue(value, type));
+		stack.Push(ConvertToValue(value, type));
 	}
 
-	private void WriteComparisonValue()
+	private void Subtract()
 	{
 		// Operands are popped in reverse push order, so the value popped first is the right-hand
 		// operand and the result is left minus right.
-		StackValue right = emitter.Pop();
-		StackValue left = emitter.Pop();
+		StackValue right = stack.Pop();
+		StackValue left = stack.Pop();
 		byte flags = reader.ReadByte();
 		// Flag bit 0x40 selects unsigned arithmetic and bit 0x02 enables overflow checking; other
 		// bits are ignored here.
@@ -47,29 +47,29 @@ public partial class ValueAccessors
 		switch (GetCommonTypeCode(left, right))
 		{
 			case TypeCode.Int32:
-				emitter.Append(IntValue.Subtract(left, right, checkOverflow, isUnsigned));
+				stack.Push(IntValue.Subtract(left, right, checkOverflow, isUnsigned));
 				return;
 			// UInt32 and UInt64 common codes are routed to pointer subtraction rather than to an
 			// integer helper.
 			case TypeCode.UInt32:
 			case TypeCode.UInt64:
-				emitter.Append(PointerValue.SubtractPointer(left, right, checkOverflow, isUnsigned));
+				stack.Push(PointerValue.SubtractPointer(left, right, checkOverflow, isUnsigned));
 				return;
 			case TypeCode.Int64:
-				emitter.Append(LongValue.Subtract(left, right, checkOverflow, isUnsigned));
+				stack.Push(LongValue.Subtract(left, right, checkOverflow, isUnsigned));
 				return;
 			case TypeCode.Single:
-				emitter.Append(ArgumentBuilder.Subtract(left, right, checkOverflow, isUnsigned));
+				stack.Push(ArgumentBuilder.Subtract(left, right, checkOverflow, isUnsigned));
 				return;
 			case TypeCode.Double:
-				emitter.Append(DoubleValue.Subtract(left, right, checkOverflow, isUnsigned));
+				stack.Push(DoubleValue.Subtract(left, right, checkOverflow, isUnsigned));
 				return;
 			default:
 				throw new InvalidOperationException();
 		}
 	}
 
-	private void FlushWhenNoError()
+	private void EndFinally()
 	{
 		if (pendingException == null)
 		{
@@ -79,13 +79,13 @@ public partial class ValueAccessors
 		DispatchException();
 	}
 
-	private void ReadIndexedValue()
+	private void LoadArgument()
 	{
 		short index = reader.ReadInt16();
 		// The slot is cloned so the pushed copy and the original slot do not share one mutable
 		// StackValue.
-		StackValue value = emitter.GetAt(index);
-		emitter.Append(value.Clone());
+		StackValue value = stack.GetAt(index);
+		stack.Push(value.Clone());
 	}
 
 	/// <summary>
@@ -255,55 +255,55 @@ public partial class ValueAccessors
 		return new NullValue(reference);
 	}
 
-	private void WriteByTypeCode()
+	private void Negate()
 	{
-		StackValue value = emitter.Pop();
+		StackValue value = stack.Pop();
 		// Only Int32, Int64, Single and Double can be negated; every other type code throws.
 		switch (value.GetTypeCode())
 		{
 			case TypeCode.Int32:
-				emitter.Append(IntValue.Negate(value));
+				stack.Push(IntValue.Negate(value));
 				return;
 			case TypeCode.Int64:
-				emitter.Append(LongValue.Negate(value));
+				stack.Push(LongValue.Negate(value));
 				return;
 			case TypeCode.Single:
-				emitter.Append(ArgumentBuilder.Negate(value));
+				stack.Push(ArgumentBuilder.Negate(value));
 				return;
 			case TypeCode.Double:
-				emitter.Append(DoubleValue.Negate(value));
+				stack.Push(DoubleValue.Negate(value));
 				return;
 			default:
 				throw new InvalidOperationException();
 		}
 	}
 
-	private void WriteEqualityValue()
+	private void Add()
 	{
 		// Addition is commutative, so passing right before left to GetCommonTypeCode and the Add
 		// helpers gives the same sum as the usual order.
-		StackValue right = emitter.Pop();
-		StackValue left = emitter.Pop();
+		StackValue right = stack.Pop();
+		StackValue left = stack.Pop();
 		byte flags = reader.ReadByte();
 		bool isUnsigned = (flags & 0x40) != 0;
 		bool checkOverflow = (flags & 0x02) != 0;
 		switch (GetCommonTypeCode(right, left))
 		{
 			case TypeCode.Int32:
-				emitter.Append(IntValue.Add(right, left, checkOverflow, isUnsigned));
+				stack.Push(IntValue.Add(right, left, checkOverflow, isUnsigned));
 				return;
 			case TypeCode.UInt32:
 			case TypeCode.UInt64:
-				emitter.Append(PointerValue.AddPointer(right, left, checkOverflow, isUnsigned));
+				stack.Push(PointerValue.AddPointer(right, left, checkOverflow, isUnsigned));
 				return;
 			case TypeCode.Int64:
-				emitter.Append(LongValue.Add(right, left, checkOverflow, isUnsigned));
+				stack.Push(LongValue.Add(right, left, checkOverflow, isUnsigned));
 				return;
 			case TypeCode.Single:
-				emitter.Append(ArgumentBuilder.Add(right, left, checkOverflow, isUnsigned));
+				stack.Push(ArgumentBuilder.Add(right, left, checkOverflow, isUnsigned));
 				return;
 			case TypeCode.Double:
-				emitter.Append(DoubleValue.Add(right, left, checkOverflow, isUnsigned));
+				stack.Push(DoubleValue.Add(right, left, checkOverflow, isUnsigned));
 				return;
 			default:
 				throw new InvalidOperationException();
