@@ -4,10 +4,10 @@ using System.Threading;
 
 public partial class ValueAccessors
 {
-    private sealed partial class PointerValue : ValueNode
+    private sealed partial class PointerValue : TypedValue
     {
         // Compares two values of which at least one is a pointer: 1 = equal, 2 = less, 64 = greater.
-        public static StackValue ChooseValue(StackValue left, StackValue right, bool isUnsigned) {
+        public static StackValue Compare(StackValue left, StackValue right, bool isUnsigned) {
             // At least one operand must be a PointerValue, or the cast throws
             // InvalidCastException. When both are pointers, the left one decides the width and the
             // element type of the result.
@@ -170,7 +170,7 @@ public partial class ValueAccessors
         }
     }
 
-    private sealed partial class ObjectValue : ValueNode
+    private sealed partial class StructValue : TypedValue
     {
         private object target;
 
@@ -194,7 +194,7 @@ public partial class ValueAccessors
                     field.SetValue(clone, field.GetValue(target));
                 }
             }
-            return new ObjectValue(clone);
+            return new StructValue(clone);
         }
 
         public override object GetValue() {
@@ -211,7 +211,7 @@ public partial class ValueAccessors
         }
     }
 
-    private sealed class ArrayValue : ValueNode
+    private sealed class ArrayValue : TypedValue
     {
         private Array array;
 
@@ -249,7 +249,7 @@ public partial class ValueAccessors
     /// <summary>
     /// Accessors always count as non-zero, whatever the value they reach.
     /// </summary>
-    private abstract class ValueAccessor : ValueNode
+    private abstract class ValueAccessor : TypedValue
     {
         protected ValueAccessor() {
         }
@@ -259,7 +259,7 @@ public partial class ValueAccessors
         }
     }
 
-    private sealed partial class ObjectCreation : ValueAccessor
+    private sealed partial class ByRefAccessor : ValueAccessor
     {
         private StackValue inner;
 
@@ -272,7 +272,7 @@ public partial class ValueAccessors
         }
 
         public override StackValue Clone() {
-            return new ObjectCreation(inner);
+            return new ByRefAccessor(inner);
         }
 
         public override object GetValue() {
@@ -294,11 +294,11 @@ public partial class ValueAccessors
     /// cannot move before it. Writes place the fence before the inner write, so earlier operations
     /// complete first.
     /// </summary>
-    private sealed class TypeRequest : ValueNode
+    private sealed class FencedValue : TypedValue
     {
         private StackValue target;
 
-        public TypeRequest(StackValue target) {
+        public FencedValue(StackValue target) {
             this.target = target;
         }
 
@@ -382,7 +382,7 @@ public partial class ValueAccessors
         /// <summary>
         /// Returns itself, so callers keep the fenced accessors rather than the inner value.
         /// </summary>
-        public override ValueNode AsTypedValue() {
+        public override TypedValue AsTypedValue() {
             return this;
         }
 

@@ -10,7 +10,7 @@ public partial class ValueAccessors
 
 	private readonly Module module;
 	private readonly byte[] code;
-	private readonly CallSiteInfo clauses = new CallSiteInfo();
+	private readonly ExceptionClauseList clauses = new ExceptionClauseList();
 	private CodeReader reader;
 	private EvaluationStack stack;
 	private Exception pendingException;
@@ -110,7 +110,7 @@ public partial class ValueAccessors
 				reader.Offset = clause.GetOffset() + clause.GetSize();
 				if (clause.GetKind() == 0)
 				{
-					stack.Push(new NullValue(pendingException));
+					stack.Push(new ReferenceValue(pendingException));
 					pendingException = null;
 				}
 				return;
@@ -240,9 +240,9 @@ public partial class ValueAccessors
 		}
 	}
 
-	private sealed partial class CallSiteInfo
+	private sealed partial class ExceptionClauseList
 	{
-		public CallSiteInfo()
+		public ExceptionClauseList()
 		{
 			this.entries = new List<ExceptionClause>();
 		}

@@ -2,7 +2,7 @@ using System;
 
 public partial class ValueAccessors
 {
-    private sealed partial class LongValue : ValueNode
+    private sealed partial class LongValue : TypedValue
     {
         public static StackValue Add(StackValue left, StackValue right, bool checkOverflow, bool unsigned)
         {
@@ -280,14 +280,13 @@ public partial class ValueAccessors
     }
 
     /// <summary>
-    /// This wrapper holds a single-precision float despite its name; it reports typeof(float) and
-    /// TypeCode.Single.
+    /// A single-precision float; it reports typeof(float) and TypeCode.Single.
     /// </summary>
-    private sealed class ArgumentBuilder : ValueNode
+    private sealed class FloatValue : TypedValue
     {
         private float singleValue;
 
-        public ArgumentBuilder(float value)
+        public FloatValue(float value)
         {
             singleValue = value;
         }
@@ -304,7 +303,7 @@ public partial class ValueAccessors
             // effect on float arithmetic.
             float a = (unsigned ? left.Unwrap() : left).ToSingle();
             float b = (unsigned ? right.Unwrap() : right).ToSingle();
-            return new ArgumentBuilder(a + b);
+            return new FloatValue(a + b);
         }
 
         public override bool ToBoolean()
@@ -333,17 +332,17 @@ public partial class ValueAccessors
         {
             float a = (unsigned ? left.Unwrap() : left).ToSingle();
             float b = (unsigned ? right.Unwrap() : right).ToSingle();
-            return new ArgumentBuilder(a * b);
+            return new FloatValue(a * b);
         }
 
         public override StackValue Clone()
         {
-            return new ArgumentBuilder(singleValue);
+            return new FloatValue(singleValue);
         }
 
         public static StackValue Negate(StackValue value)
         {
-            return new ArgumentBuilder(-value.ToSingle());
+            return new FloatValue(-value.ToSingle());
         }
 
         public override sbyte ToSByte()
@@ -486,7 +485,7 @@ public partial class ValueAccessors
             float a = (unsigned ? left.Unwrap() : left).ToSingle();
             float b = (unsigned ? right.Unwrap() : right).ToSingle();
             // Float division by zero gives an infinity or NaN and does not throw.
-            return new ArgumentBuilder(a / b);
+            return new FloatValue(a / b);
         }
 
         public override int ToInt32()
@@ -498,7 +497,7 @@ public partial class ValueAccessors
         {
             float a = (unsigned ? left.Unwrap() : left).ToSingle();
             float b = (unsigned ? right.Unwrap() : right).ToSingle();
-            return new ArgumentBuilder(a - b);
+            return new FloatValue(a - b);
         }
 
         public override void SetValue(object value)
@@ -517,7 +516,7 @@ public partial class ValueAccessors
         }
     }
 
-    private sealed partial class DoubleValue : ValueNode
+    private sealed partial class DoubleValue : TypedValue
     {
         private double doubleValue;
 

@@ -147,8 +147,8 @@ public partial class ValueAccessors {
 
   }
 
-  private sealed partial class CallRequest
-  : ValueAccessors.ValueNode {
+  private sealed partial class MethodValue
+  : ValueAccessors.TypedValue {
     public override bool ToBoolean() {
       
       // A request with no method counts as false, as a null reference would.
@@ -163,7 +163,7 @@ public partial class ValueAccessors {
 
     public override ValueAccessors.StackValue Clone() {
       
-      return new ValueAccessors.CallRequest(this.method);
+      return new ValueAccessors.MethodValue(this.method);
     }
 
     public override void SetValue(Object value) {
@@ -180,7 +180,7 @@ public partial class ValueAccessors {
   }
 
   private sealed partial class IntPtrValue
-  : ValueAccessors.ValueNode {
+  : ValueAccessors.TypedValue {
     public override TypeCode GetTypeCode() {
       
       return this.source.GetTypeCode();
@@ -302,7 +302,7 @@ public partial class ValueAccessors {
   }
 
   private sealed partial class UIntPtrValue
-  : ValueAccessors.ValueNode {
+  : ValueAccessors.TypedValue {
     public override ValueAccessors.StackValue Clone() {
       
       return new ValueAccessors.UIntPtrValue(this.pointer);
@@ -430,7 +430,7 @@ public partial class ValueAccessors {
   }
 
   private sealed partial class EnumValue
-  : ValueAccessors.ValueNode {
+  : ValueAccessors.TypedValue {
     public override sbyte ToSByte() {
       
       return this.source.ToSByte();
@@ -822,17 +822,16 @@ public partial class ValueAccessors {
     }
   }
 
-  private sealed partial class CallSiteInfo {
+  private sealed partial class ExceptionClauseList {
     private List<ValueAccessors.ExceptionClause> entries;
 
     private int alignment;
 
-    private int rank;
+    private int totalSize;
 
     public int GetTotalSize() {
       
-      // The total size is what is stored in rank.
-      return (this.rank);
+      return (this.totalSize);
     }
 
     public List<ValueAccessors.ExceptionClause> GetEntries() {

@@ -9,7 +9,7 @@ public partial class ValueAccessors
 	/// <summary>
 	/// 双精度数值类型
 	/// </summary>
-	private sealed partial class DoubleValue : ValueNode
+	private sealed partial class DoubleValue : TypedValue
 	{
 		/// <summary>
 		/// 初始化
@@ -213,7 +213,7 @@ public partial class ValueAccessors
 	/// <summary>
 	/// 字符串类型
 	/// </summary>
-	private sealed partial class StringValue : ValueNode
+	private sealed partial class StringValue : TypedValue
 	{
 		private string stringValue;
 
@@ -294,7 +294,7 @@ public partial class ValueAccessors
 			return (sbyte)shortValue;
 		}
 
-		public override ValueNode AsTypedValue()
+		public override TypedValue AsTypedValue()
 		{
 			// Sub-int values are widened to a 32-bit IntValue before they take part in arithmetic;
 			// the sign is kept, so -1 stays -1.
@@ -356,7 +356,7 @@ public partial class ValueAccessors
 			return new UShortValue(ushortValue);
 		}
 
-		public override ValueNode AsTypedValue()
+		public override TypedValue AsTypedValue()
 		{
 			// The unsigned 16-bit value is zero-extended, so 65535 becomes 65535 rather than -1.
 			return new IntValue(ToInt32());
@@ -429,7 +429,7 @@ public partial class ValueAccessors
 			boolValue = Convert.ToBoolean(value);
 		}
 
-		public override ValueNode AsTypedValue()
+		public override TypedValue AsTypedValue()
 		{
 			// true becomes 1 and false becomes 0.
 			return new IntValue(ToInt32());
@@ -498,7 +498,7 @@ public partial class ValueAccessors
 			return (byte)charValue;
 		}
 
-		public override ValueNode AsTypedValue()
+		public override TypedValue AsTypedValue()
 		{
 			// The char code unit is zero-extended, so 'A' becomes 65.
 			return new IntValue(ToInt32());
@@ -526,7 +526,7 @@ public partial class ValueAccessors
 			return byteValue;
 		}
 
-		public override ValueNode AsTypedValue()
+		public override TypedValue AsTypedValue()
 		{
 			return new IntValue(ToInt32());
 		}
@@ -624,7 +624,7 @@ public partial class ValueAccessors
 			return typeof(sbyte);
 		}
 
-		public override ValueNode AsTypedValue()
+		public override TypedValue AsTypedValue()
 		{
 			// The signed byte is sign-extended, so -1 becomes -1 and not 255.
 			return new IntValue(ToInt32());
@@ -657,7 +657,7 @@ public partial class ValueAccessors
 			uintValue = Convert.ToUInt32(value);
 		}
 
-		public override ValueNode AsTypedValue()
+		public override TypedValue AsTypedValue()
 		{
 			// The uint is reinterpreted as int, so values above int.MaxValue come out negative;
 			// for example 4294967295 becomes -1.
@@ -752,7 +752,7 @@ public partial class ValueAccessors
 			return (int)ulongValue;
 		}
 
-		public override ValueNode AsTypedValue()
+		public override TypedValue AsTypedValue()
 		{
 			// The ulong is reinterpreted as long, so values above long.MaxValue come out negative;
 			// for example ulong.MaxValue becomes -1.
@@ -778,7 +778,7 @@ public partial class ValueAccessors
 	/// <summary>
 	/// 对象引用类型
 	/// </summary>
-	private sealed class NullValue : ValueNode
+	private sealed class ReferenceValue : TypedValue
 	{
 		private object objectValue;
 
@@ -786,14 +786,14 @@ public partial class ValueAccessors
 		/// 初始化
 		/// </summary>
 		/// <param name="value"></param>
-		public NullValue(object value)
+		public ReferenceValue(object value)
 		{
 			objectValue = value;
 		}
 
 		public override StackValue Clone()
 		{
-			return new NullValue(objectValue);
+			return new ReferenceValue(objectValue);
 		}
 
 		public override Type GetValueType()
@@ -851,7 +851,7 @@ public partial class ValueAccessors
 	/// <summary>
 	/// 指针类型
 	/// </summary>
-	private sealed partial class PointerValue : ValueNode
+	private sealed partial class PointerValue : TypedValue
 	{
 		private Type targetType;
 		private StackValue innerValue;

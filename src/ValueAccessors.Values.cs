@@ -15,7 +15,7 @@ public partial class ValueAccessors
 
 		public abstract StackValue Clone();
 
-		public abstract ValueNode AsTypedValue();
+		public abstract TypedValue AsTypedValue();
 
 		public virtual Type GetValueType()
 		{
@@ -151,9 +151,9 @@ public partial class ValueAccessors
 	/// <summary>
 	/// A value that is already in its widened form; its type and conversions come from GetValue().
 	/// </summary>
-	private abstract class ValueNode : StackValue
+	private abstract class TypedValue : StackValue
 	{
-		public override ValueNode AsTypedValue()
+		public override TypedValue AsTypedValue()
 		{
 			return this;
 		}
@@ -278,7 +278,7 @@ public partial class ValueAccessors
 	/// <summary>
 	/// int类型
 	/// </summary>
-	private sealed class IntValue : ValueNode
+	private sealed class IntValue : TypedValue
 	{
 		private int intValue;
 
@@ -483,17 +483,17 @@ public partial class ValueAccessors
 		}
 	}
 
-	private sealed partial class ObjectValue
+	private sealed partial class StructValue
 	{
-		public ObjectValue(object value)
+		public StructValue(object value)
 		{
 			target = value;
 		}
 	}
 
-	private sealed partial class ObjectCreation
+	private sealed partial class ByRefAccessor
 	{
-		public ObjectCreation(StackValue inner)
+		public ByRefAccessor(StackValue inner)
 		{
 			this.inner = inner;
 		}
@@ -526,9 +526,9 @@ public partial class ValueAccessors
 		}
 	}
 
-	private sealed partial class CallRequest
+	private sealed partial class MethodValue
 	{
-		public CallRequest(MethodBase method)
+		public MethodValue(MethodBase method)
 		{
 			this.method = method;
 		}

@@ -59,7 +59,7 @@ public partial class ValueAccessors
 				stack.Push(LongValue.Subtract(left, right, checkOverflow, isUnsigned));
 				return;
 			case TypeCode.Single:
-				stack.Push(ArgumentBuilder.Subtract(left, right, checkOverflow, isUnsigned));
+				stack.Push(FloatValue.Subtract(left, right, checkOverflow, isUnsigned));
 				return;
 			case TypeCode.Double:
 				stack.Push(DoubleValue.Subtract(left, right, checkOverflow, isUnsigned));
@@ -145,7 +145,7 @@ public partial class ValueAccessors
 			case TypeCode.UInt64:
 				return new ULongValue(stackValue != null ? stackValue.ToUInt64() : Convert.ToUInt64(obj));
 			case TypeCode.Single:
-				return new ArgumentBuilder(stackValue != null ? stackValue.ToSingle() : Convert.ToSingle(obj));
+				return new FloatValue(stackValue != null ? stackValue.ToSingle() : Convert.ToSingle(obj));
 			case TypeCode.Double:
 				return new DoubleValue(stackValue != null ? stackValue.ToDouble() : Convert.ToDouble(obj));
 			case TypeCode.String:
@@ -192,7 +192,7 @@ public partial class ValueAccessors
 		{
 			if (stackValue != null)
 			{
-				return new ObjectValue(stackValue.GetValue());
+				return new StructValue(stackValue.GetValue());
 			}
 			object boxed;
 			if (obj != null)
@@ -203,7 +203,7 @@ public partial class ValueAccessors
 			{
 				boxed = Activator.CreateInstance(type);
 			}
-			return new ObjectValue(boxed);
+			return new StructValue(boxed);
 		}
 
 		if (type.IsArray)
@@ -252,7 +252,7 @@ public partial class ValueAccessors
 		{
 			reference = stackValue.GetValue();
 		}
-		return new NullValue(reference);
+		return new ReferenceValue(reference);
 	}
 
 	private void Negate()
@@ -268,7 +268,7 @@ public partial class ValueAccessors
 				stack.Push(LongValue.Negate(value));
 				return;
 			case TypeCode.Single:
-				stack.Push(ArgumentBuilder.Negate(value));
+				stack.Push(FloatValue.Negate(value));
 				return;
 			case TypeCode.Double:
 				stack.Push(DoubleValue.Negate(value));
@@ -300,7 +300,7 @@ public partial class ValueAccessors
 				stack.Push(LongValue.Add(right, left, checkOverflow, isUnsigned));
 				return;
 			case TypeCode.Single:
-				stack.Push(ArgumentBuilder.Add(right, left, checkOverflow, isUnsigned));
+				stack.Push(FloatValue.Add(right, left, checkOverflow, isUnsigned));
 				return;
 			case TypeCode.Double:
 				stack.Push(DoubleValue.Add(right, left, checkOverflow, isUnsigned));
