@@ -247,14 +247,14 @@ public partial class ValueAccessors
     }
 
     /// <summary>
-    /// Accessors always count as non-zero, whatever the value they reach.
+    /// Accessors read and write the place they reach; IsAccessor tells them from plain values.
     /// </summary>
     private abstract class ValueAccessor : TypedValue
     {
         protected ValueAccessor() {
         }
 
-        public override bool IsNonZero() {
+        public override bool IsAccessor() {
             return true;
         }
     }
@@ -315,7 +315,7 @@ public partial class ValueAccessors
         }
 
         /// <summary>
-        /// Type queries and IsNonZero pass straight through with no fence.
+        /// Type queries and IsAccessor pass straight through with no fence.
         /// </summary>
         public override TypeCode GetTypeCode() {
             return target.GetTypeCode();
@@ -392,8 +392,8 @@ public partial class ValueAccessors
             return result;
         }
 
-        public override bool IsNonZero() {
-            return target.IsNonZero();
+        public override bool IsAccessor() {
+            return target.IsAccessor();
         }
 
         public override byte ToByte() {

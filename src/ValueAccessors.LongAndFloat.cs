@@ -228,7 +228,7 @@ public partial class ValueAccessors
             return longValue;
         }
 
-        public override StackValue Unwrap()
+        public override StackValue AsUnsigned()
         {
             // The same 64 bits are returned as a ULongValue, so -1 becomes ulong.MaxValue; the
             // float operations call this to read an operand as unsigned.
@@ -298,11 +298,11 @@ public partial class ValueAccessors
 
         public static StackValue Add(StackValue left, StackValue right, bool checkOverflow, bool unsigned)
         {
-            // In unsigned mode each operand is first converted by its own Unwrap; for a LongValue
-            // this makes -1 read as about 1.8e19 instead of -1. The checkOverflow flag has no
-            // effect on float arithmetic.
-            float a = (unsigned ? left.Unwrap() : left).ToSingle();
-            float b = (unsigned ? right.Unwrap() : right).ToSingle();
+            // In unsigned mode each operand is first converted by its own AsUnsigned; for a
+            // LongValue this makes -1 read as about 1.8e19 instead of -1. The checkOverflow flag has
+            // no effect on float arithmetic.
+            float a = (unsigned ? left.AsUnsigned() : left).ToSingle();
+            float b = (unsigned ? right.AsUnsigned() : right).ToSingle();
             return new FloatValue(a + b);
         }
 
@@ -330,8 +330,8 @@ public partial class ValueAccessors
 
         public static StackValue Multiply(StackValue left, StackValue right, bool checkOverflow, bool unsigned)
         {
-            float a = (unsigned ? left.Unwrap() : left).ToSingle();
-            float b = (unsigned ? right.Unwrap() : right).ToSingle();
+            float a = (unsigned ? left.AsUnsigned() : left).ToSingle();
+            float b = (unsigned ? right.AsUnsigned() : right).ToSingle();
             return new FloatValue(a * b);
         }
 
@@ -399,8 +399,8 @@ public partial class ValueAccessors
 
         public static StackValue Compare(StackValue left, StackValue right, bool unsigned)
         {
-            float a = (unsigned ? left.Unwrap() : left).ToSingle();
-            float b = (unsigned ? right.Unwrap() : right).ToSingle();
+            float a = (unsigned ? left.AsUnsigned() : left).ToSingle();
+            float b = (unsigned ? right.AsUnsigned() : right).ToSingle();
             int result;
             // With NaN on either side, both == and > are false, so the result falls through to 2
             // (less), not to a separate unordered flag.
@@ -482,8 +482,8 @@ public partial class ValueAccessors
 
         public static StackValue Divide(StackValue left, StackValue right, bool unsigned)
         {
-            float a = (unsigned ? left.Unwrap() : left).ToSingle();
-            float b = (unsigned ? right.Unwrap() : right).ToSingle();
+            float a = (unsigned ? left.AsUnsigned() : left).ToSingle();
+            float b = (unsigned ? right.AsUnsigned() : right).ToSingle();
             // Float division by zero gives an infinity or NaN and does not throw.
             return new FloatValue(a / b);
         }
@@ -495,8 +495,8 @@ public partial class ValueAccessors
 
         public static StackValue Subtract(StackValue left, StackValue right, bool checkOverflow, bool unsigned)
         {
-            float a = (unsigned ? left.Unwrap() : left).ToSingle();
-            float b = (unsigned ? right.Unwrap() : right).ToSingle();
+            float a = (unsigned ? left.AsUnsigned() : left).ToSingle();
+            float b = (unsigned ? right.AsUnsigned() : right).ToSingle();
             return new FloatValue(a - b);
         }
 

@@ -280,9 +280,9 @@ public partial class ValueAccessors {
       return new ValueAccessors.IntPtrValue(this.pointer);
     }
 
-    public override Object ChangeType(Type targetType, bool flag) {
+    public override Object ChangeType(Type targetType, bool unsigned) {
       
-      return this.source.ChangeType(targetType, flag);
+      return this.source.ChangeType(targetType, unsigned);
     }
 
     public override bool ToBoolean() {
@@ -363,9 +363,9 @@ public partial class ValueAccessors {
       return typeof(UIntPtr);
     }
 
-    public override Object ChangeType(System.Type targetType, bool flag) {
+    public override Object ChangeType(System.Type targetType, bool unsigned) {
       
-      return this.source.ChangeType(targetType, flag);
+      return this.source.ChangeType(targetType, unsigned);
     }
 
     public override int ToInt32() {
@@ -480,14 +480,14 @@ public partial class ValueAccessors {
       return this.source.ToDouble();
     }
 
-    public override Object ChangeType(System.Type targetType, bool flag) {
+    public override Object ChangeType(System.Type targetType, bool unsigned) {
       
-      return this.source.ChangeType(targetType, flag);
+      return this.source.ChangeType(targetType, unsigned);
     }
 
-    public override ValueAccessors.StackValue Unwrap() {
+    public override ValueAccessors.StackValue AsUnsigned() {
       
-      return this.source.Unwrap();
+      return this.source.AsUnsigned();
     }
 
     public override uint ToUInt32() {

@@ -33,12 +33,12 @@ public partial class ValueAccessors
 		/// <param name="left">左操作值</param>
 		/// <param name="right">右操作值</param>
 		/// <param name="checkOverflow">是否检查溢出</param>
-		/// <param name="unwrap">是否先取出内部值</param>
+		/// <param name="unsigned">是否按无符号数读取操作数</param>
 		/// <returns>两值相减后的结果</returns>
-		public static StackValue Subtract(StackValue left, StackValue right, bool checkOverflow, bool unwrap)
+		public static StackValue Subtract(StackValue left, StackValue right, bool checkOverflow, bool unsigned)
 		{
-			double leftValue = (unwrap ? left.Unwrap() : left).ToDouble();
-			double rightValue = (unwrap ? right.Unwrap() : right).ToDouble();
+			double leftValue = (unsigned ? left.AsUnsigned() : left).ToDouble();
+			double rightValue = (unsigned ? right.AsUnsigned() : right).ToDouble();
 			// checkOverflow is not read; double subtraction never throws and overflows to infinity
 			// instead.
 			return new DoubleValue(leftValue - rightValue);
@@ -68,12 +68,12 @@ public partial class ValueAccessors
 		/// <param name="left">左操作值</param>
 		/// <param name="right">右操作值</param>
 		/// <param name="checkOverflow">是否检查溢出</param>
-		/// <param name="unwrap">是否先取出内部值</param>
+		/// <param name="unsigned">是否按无符号数读取操作数</param>
 		/// <returns>两值相乘后的结果</returns>
-		public static StackValue Multiply(StackValue left, StackValue right, bool checkOverflow, bool unwrap)
+		public static StackValue Multiply(StackValue left, StackValue right, bool checkOverflow, bool unsigned)
 		{
-			double leftValue = (unwrap ? left.Unwrap() : left).ToDouble();
-			double rightValue = (unwrap ? right.Unwrap() : right).ToDouble();
+			double leftValue = (unsigned ? left.AsUnsigned() : left).ToDouble();
+			double rightValue = (unsigned ? right.AsUnsigned() : right).ToDouble();
 			// checkOverflow is not read; a product too large for a double becomes infinity rather
 			// than throwing.
 			return new DoubleValue(leftValue * rightValue);
@@ -123,12 +123,12 @@ public partial class ValueAccessors
 		/// </summary>
 		/// <param name="left">被除数</param>
 		/// <param name="right">除数</param>
-		/// <param name="unwrap">是否先取出内部值</param>
+		/// <param name="unsigned">是否按无符号数读取操作数</param>
 		/// <returns>相除后的结果</returns>
-		public static StackValue Divide(StackValue left, StackValue right, bool unwrap)
+		public static StackValue Divide(StackValue left, StackValue right, bool unsigned)
 		{
-			double leftValue = (unwrap ? left.Unwrap() : left).ToDouble();
-			double rightValue = (unwrap ? right.Unwrap() : right).ToDouble();
+			double leftValue = (unsigned ? left.AsUnsigned() : left).ToDouble();
+			double rightValue = (unsigned ? right.AsUnsigned() : right).ToDouble();
 			// Division follows IEEE rules and never throws: 1.0 / 0.0 gives positive infinity and
 			// 0.0 / 0.0 gives NaN.
 			return new DoubleValue(leftValue / rightValue);
@@ -140,12 +140,12 @@ public partial class ValueAccessors
 		/// <param name="left">左操作值</param>
 		/// <param name="right">右操作值</param>
 		/// <param name="checkOverflow">是否检查溢出</param>
-		/// <param name="unwrap">是否先取出内部值</param>
+		/// <param name="unsigned">是否按无符号数读取操作数</param>
 		/// <returns>相加后的结果</returns>
-		public static StackValue Add(StackValue left, StackValue right, bool checkOverflow, bool unwrap)
+		public static StackValue Add(StackValue left, StackValue right, bool checkOverflow, bool unsigned)
 		{
-			double leftValue = (unwrap ? left.Unwrap() : left).ToDouble();
-			double rightValue = (unwrap ? right.Unwrap() : right).ToDouble();
+			double leftValue = (unsigned ? left.AsUnsigned() : left).ToDouble();
+			double rightValue = (unsigned ? right.AsUnsigned() : right).ToDouble();
 			// checkOverflow is not read; double addition saturates to infinity rather than
 			// throwing.
 			return new DoubleValue(leftValue + rightValue);
@@ -177,12 +177,12 @@ public partial class ValueAccessors
 		/// </summary>
 		/// <param name="left">左操作值</param>
 		/// <param name="right">右操作值</param>
-		/// <param name="unwrap">是否先取出内部值</param>
+		/// <param name="unsigned">是否按无符号数读取操作数</param>
 		/// <returns></returns>
-		public static StackValue Compare(StackValue left, StackValue right, bool unwrap)
+		public static StackValue Compare(StackValue left, StackValue right, bool unsigned)
 		{
-			double leftValue = (unwrap ? left.Unwrap() : left).ToDouble();
-			double rightValue = (unwrap ? right.Unwrap() : right).ToDouble();
+			double leftValue = (unsigned ? left.AsUnsigned() : left).ToDouble();
+			double rightValue = (unsigned ? right.AsUnsigned() : right).ToDouble();
 			int result;
 			// A NaN operand makes both == and > false, so a comparison involving NaN always yields
 			// 2, the same as "left is smaller".
@@ -924,11 +924,11 @@ public partial class ValueAccessors
 			return targetType;
 		}
 
-		public override object ChangeType(Type type, bool strict)
+		public override object ChangeType(Type type, bool unsigned)
 		{
 			// Type changes go to the wrapped value, so the result follows the inner value's
 			// conversion rules, not the target type stored here.
-			return innerValue.ChangeType(type, strict);
+			return innerValue.ChangeType(type, unsigned);
 		}
 	}
 }

@@ -27,7 +27,7 @@ public partial class ValueAccessors
 			return AsTypedValue().GetTypeCode();
 		}
 
-		public virtual bool IsNonZero()
+		public virtual bool IsAccessor()
 		{
 			return false;
 		}
@@ -112,9 +112,9 @@ public partial class ValueAccessors
 			return AsTypedValue().ChangeType(type, unsigned);
 		}
 
-		public virtual StackValue Unwrap()
+		public virtual StackValue AsUnsigned()
 		{
-			return AsTypedValue().Unwrap();
+			return AsTypedValue().AsUnsigned();
 		}
 
 		public virtual IntPtr GetIntPtr()
@@ -249,7 +249,7 @@ public partial class ValueAccessors
 			return Convert.ChangeType(GetValue(), type);
 		}
 
-		public override StackValue Unwrap()
+		public override StackValue AsUnsigned()
 		{
 			return this;
 		}
@@ -339,7 +339,7 @@ public partial class ValueAccessors
 			return TypeCode.Int32;
 		}
 
-		public override StackValue Unwrap()
+		public override StackValue AsUnsigned()
 		{
 			// The same 32 bits as a UIntValue, so -1 becomes uint.MaxValue.
 			return new UIntValue(unchecked((uint)intValue));

@@ -7,10 +7,10 @@ public partial class ValueAccessors
 	{
 		Type type = ResolveTypeToken(reader.ReadInt32());
 		StackValue value = stack.Pop();
-		// A value that reports non-zero is passed straight to conversion; only a zero-reporting
-		// value is treated as an address and read through a MemoryValue of the token's type. A
-		// zero address is not read: it throws NullReferenceException.
-		if (!value.IsNonZero())
+		// An accessor is passed straight to conversion, which reads through it; any other value is
+		// treated as an address and read through a MemoryValue of the token's type. A zero
+		// address is not read: it throws NullReferenceException.
+		if (!value.IsAccessor())
 		{
 			IntPtr address;
 			// A boxed System.Reflection.Pointer cannot be turned into an address by ToIntPtr, so
