@@ -42,67 +42,67 @@ public partial class ValueAccessors {
       switch (System.Type.GetTypeCode(this.array.GetType().GetElementType())) {
         case TypeCode.Boolean:
           
-          value = (object)System.Convert.ToBoolean(value);
+          value = System.Convert.ToBoolean(value);
           
           break;
 
         case TypeCode.SByte:
           
-          value = (object)System.Convert.ToSByte(value);
+          value = System.Convert.ToSByte(value);
           
           break;
 
         case TypeCode.Byte:
           
-          value = (object)System.Convert.ToByte(value);
+          value = System.Convert.ToByte(value);
           
           break;
 
         case TypeCode.Char:
           
-          value = (object)System.Convert.ToChar(value);
+          value = System.Convert.ToChar(value);
           
           break;
 
         case TypeCode.Int16:
           
-          value = (object)System.Convert.ToInt16(value);
+          value = System.Convert.ToInt16(value);
           
           break;
 
         case TypeCode.UInt16:
           
-          value = (object)System.Convert.ToUInt16(value);
+          value = System.Convert.ToUInt16(value);
           
           break;
 
         case TypeCode.Int32:
           
-          value = (object)System.Convert.ToInt32(value);
+          value = System.Convert.ToInt32(value);
           
           break;
 
         case TypeCode.UInt32:
           
-          value = (object)System.Convert.ToUInt32(value);
+          value = System.Convert.ToUInt32(value);
           
           break;
 
         case TypeCode.Int64:
           
-          value = (object)System.Convert.ToInt64(value);
+          value = System.Convert.ToInt64(value);
           
           break;
 
         case TypeCode.UInt64:
           
-          value = (object)System.Convert.ToUInt64(value);
+          value = System.Convert.ToUInt64(value);
           
           break;
 
         case TypeCode.Single:
           
-          value = (object)System.Convert.ToSingle(value);
+          value = System.Convert.ToSingle(value);
           
           break;
       }
@@ -116,19 +116,15 @@ public partial class ValueAccessors {
       // The element is read and the field set on what comes back. For a struct element that is a
       // boxed copy, so the copy is written back into the slot. Without the write-back the field
       // change would be lost.
-      do {
-        Object target = this.GetValue();
+      Object target = this.GetValue();
 
-        field.SetValue(target, value);
+      field.SetValue(target, value);
 
-        // Reference-type elements are changed in place by SetValue, so no write-back is needed.
-        if (target is ValueType) {
-          
-          this.SetValue(target);
-        }
-
-      } while (false);
-
+      // Reference-type elements are changed in place by SetValue, so no write-back is needed.
+      if (target is ValueType) {
+        
+        this.SetValue(target);
+      }
     }
 
     public override Type GetValueType() {
@@ -201,12 +197,10 @@ public partial class ValueAccessors {
       // conversions follow the same rules as plain integers of that size.
       if (IntPtr.Size == 4) {
 
-        int preserr0 = ptr.ToInt32();
-
-        return (new ValueAccessors.IntValue(preserr0));
+        return (new ValueAccessors.IntValue(ptr.ToInt32()));
       }
 
-      return (new ValueAccessors.LongValue((long)ptr.ToInt64()));
+      return (new ValueAccessors.LongValue(ptr.ToInt64()));
     }
 
     public override ushort ToUInt16() {
@@ -250,14 +244,11 @@ public partial class ValueAccessors {
     }
 
     public override void SetValue(Object value) {
-      do {
-        // The pointer and its integer view must change together, or the conversion methods would
-        // report the old address.
-        this.pointer = (IntPtr)value;
+      // The pointer and its integer view must change together, or the conversion methods would
+      // report the old address.
+      this.pointer = (IntPtr)value;
 
-        this.source = FromPointer(this.pointer);
-      } while (false);
-
+      this.source = FromPointer(this.pointer);
     }
 
     public override uint ToUInt32() {
@@ -378,15 +369,11 @@ public partial class ValueAccessors {
       // -1, and the bits are unchanged.
       if (IntPtr.Size == 4) {
 
-        uint pp1 = value.ToUInt32();
-
-        return (new ValueAccessors.IntValue((int)pp1));
+        return (new ValueAccessors.IntValue((int)value.ToUInt32()));
       }
 
-      ulong pp2 = value.ToUInt64();
-
       // Values above long.MaxValue are reinterpreted as negative longs with the same bits.
-      return (new ValueAccessors.LongValue((long)pp2));
+      return (new ValueAccessors.LongValue((long)value.ToUInt64()));
     }
 
     public override TypeCode GetTypeCode() {
@@ -410,13 +397,10 @@ public partial class ValueAccessors {
     }
 
     public override void SetValue(Object value) {
-      do {
-        // The pointer and its integer view are replaced together so the two stay in step.
-        this.pointer = (UIntPtr)value;
+      // The pointer and its integer view are replaced together so the two stay in step.
+      this.pointer = (UIntPtr)value;
 
-        this.source = FromUIntPtr(this.pointer);
-      } while (false);
-
+      this.source = FromUIntPtr(this.pointer);
     }
 
     public override double ToDouble() {
@@ -458,21 +442,12 @@ public partial class ValueAccessors {
 
     public override UIntPtr GetUIntPtr() {
 
-      // In a checked block, a cast that would lose the value throws OverflowException instead of
-      // truncating.
-      checked {
+      if (IntPtr.Size == 4) {
 
-        if (IntPtr.Size == 4) {
-
-          uint preserr1 = (uint)this.ToUInt32();
-
-          return (new UIntPtr((ulong)preserr1));
-        }
-
-        ulong preserr2 = (ulong)this.ToUInt64();
-
-        return (new UIntPtr((ulong)preserr2));
+        return (new UIntPtr(this.ToUInt32()));
       }
+
+      return (new UIntPtr(this.ToUInt64()));
     }
 
     public override double ToDouble() {
@@ -519,40 +494,30 @@ public partial class ValueAccessors {
 
       // The underlying integer type decides how the enum widens. Signed types up to 32 bits are
       // sign-extended into an int, and unsigned ones are kept bit-for-bit.
-      Enum num = value as Enum;
-
-      switch (num.GetTypeCode()) {
+      switch (value.GetTypeCode()) {
 
         case TypeCode.SByte:
         case TypeCode.Int16:
         case TypeCode.Int32:
 
-          int signedValue = Convert.ToInt32(value);
-
-          return (new ValueAccessors.IntValue(signedValue));
+          return (new ValueAccessors.IntValue(Convert.ToInt32(value)));
 
         case TypeCode.Byte:
         case TypeCode.UInt16:
         case TypeCode.UInt32:
           
-          uint preerr1 = Convert.ToUInt32(value);
-
           // A uint enum value of 0xFFFFFFFF becomes -1 here with the same 32 bits, as the
           // evaluation stack treats int32 and uint32 alike.
-          return (new ValueAccessors.IntValue((int)preerr1));
+          return (new ValueAccessors.IntValue((int)Convert.ToUInt32(value)));
 
         case TypeCode.Int64:
           
-          long longValue = Convert.ToInt64(value);
-
-          return (new ValueAccessors.LongValue(longValue));
+          return (new ValueAccessors.LongValue(Convert.ToInt64(value)));
 
         case TypeCode.UInt64:
           
-          ulong preso1 = Convert.ToUInt64(value);
-
           // UInt64 values above long.MaxValue become negative longs with the same bits.
-          return (new ValueAccessors.LongValue((long)preso1));
+          return (new ValueAccessors.LongValue((long)Convert.ToUInt64(value)));
       }
 
       // Only integral underlying types reach the cases above. Any other type code is rejected.
@@ -660,9 +625,7 @@ public partial class ValueAccessors {
 
     public override sbyte ToSByte() {
 
-      Byte preserr1 = Marshal.ReadByte(this.pointer);
-
-      return (sbyte)preserr1;
+      return (sbyte)Marshal.ReadByte(this.pointer);
     }
 
     public override IntPtr GetIntPtr() {

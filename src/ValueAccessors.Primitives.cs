@@ -168,8 +168,7 @@ public partial class ValueAccessors
 		/// <returns></returns>
 		public static StackValue Negate(StackValue operand)
 		{
-			double value = operand.ToDouble();
-			return new DoubleValue(-value);
+			return new DoubleValue(-operand.ToDouble());
 		}
 
 		/// <summary>

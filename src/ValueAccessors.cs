@@ -21,8 +21,7 @@ public partial class ValueAccessors
 			}
 			else
 			{
-				object boxed = value.GetValue();
-				address = new IntPtr(Pointer.Unbox(boxed));
+				address = new IntPtr(Pointer.Unbox(value.GetValue()));
 			}
 			if (address == IntPtr.Zero)
 			{
