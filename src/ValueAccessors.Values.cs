@@ -501,10 +501,10 @@ public partial class ValueAccessors
 
 	private sealed partial class DualValue
 	{
-		public DualValue(StackValue first, StackValue second)
+		public DualValue(StackValue second, StackValue first)
 		{
-			this.first = first;
 			this.second = second;
+			this.first = first;
 		}
 	}
 
