@@ -817,7 +817,7 @@ public partial class ValueAccessors
 		/// <param name="left">左操作值</param>
 		/// <param name="right">右操作值</param>
 		/// <returns></returns>
-		public static StackValue AreEqual(StackValue left, StackValue right)
+		public static StackValue Compare(StackValue left, StackValue right)
 		{
 			object leftValue = left.GetValue();
 			object rightValue = right.GetValue();
