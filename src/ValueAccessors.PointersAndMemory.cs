@@ -147,7 +147,7 @@ public partial class ValueAccessors {
   : ValueAccessors.TypedValue {
     public override bool ToBoolean() {
       
-      // A request with no method counts as false, as a null reference would.
+      // A value with no method counts as false, as a null reference would.
       return (this.method != null);
     }
 
